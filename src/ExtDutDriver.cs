@@ -252,8 +252,8 @@ namespace Agilent.Etms.DutDrivers.MBO
         public virtual void WriteCal<T>(T calArrayName, int index, double value)
         {
             int retryCount = 0;
-            // The loop tries up to 10 times with a 1 s pause between attempts. After the tenth
-            // failure it gives up without throwing.
+            // The loop tries up to 10 times with a 1 s pause between attempts. The tenth failure
+            // is thrown.
             while (retryCount < 10)
             {
                 try
@@ -262,10 +262,10 @@ namespace Agilent.Etms.DutDrivers.MBO
                 }
                 catch (Exception ex)
                 {
+                    retryCount++;
                     if (retryCount >= 10)
                         throw ex;
 
-                    retryCount++;
                     //adding logging.
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.low, String.Format("Error writing {0} row at {1}.\nAttempt {2} of 10", calArrayName, index, retryCount));
                     System.Threading.Thread.Sleep(1000);
@@ -357,7 +357,7 @@ namespace Agilent.Etms.DutDrivers.MBO
                 double value = m_buffer[i];
 
                 // These arrays are stored on the instrument multiplied by 1000 and are scaled back
-                // here. SRC_DETECTOR_POWER is multiplied by 1000 on write but not divided here.
+                // here.
                 if (calArrayName == "SRC_ATTEN_FLATNESS")
                 {
                     value /= 1000;
@@ -366,7 +366,7 @@ namespace Agilent.Etms.DutDrivers.MBO
                 {
                     value /= 1000;
                 }
-                else if ((calArrayName == "SRC_FREQUENCY_INDEX") || (calArrayName == "SRC_IQ_FREQUENCY_INDEX"))
+                else if ((calArrayName == "SRC_FREQUENCY_INDEX") || (calArrayName == "SRC_IQ_FREQUENCY_INDEX") || (calArrayName == "SRC_DETECTOR_POWER"))
                 {
                     value /= 1000;
                 }

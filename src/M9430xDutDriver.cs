@@ -700,7 +700,7 @@ namespace Agilent.Etms.DutDrivers.MBO
 
         public string RfPathSettingRx
         {
-            get { throw new Exception("The method or operation is not implemented."); }
+            get { return curr_port; }
             set
             {
                 string halfStr;
@@ -775,7 +775,7 @@ namespace Agilent.Etms.DutDrivers.MBO
         }
         public string RfPathSettingTx
         {
-            get { throw new Exception("The method or operation is not implemented."); }
+            get { return curr_port; }
             set
             {
                 string halfStr;
@@ -1152,7 +1152,7 @@ namespace Agilent.Etms.DutDrivers.MBO
 
         public IDirectIO InstrumentDirectIO
         {
-            get { throw new Exception("The method or operation is not implemented."); }
+            get { return DirectIO; }
         }
 
         public string GenerateDateOfCalString()
