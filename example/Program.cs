@@ -13,6 +13,7 @@ Console.WriteLine("M9430x model: " + m9430x.ModelNumber);
 m9430x.UseTxRfGainCorrection = true;
 Console.WriteLine("M9430x RF gain correction: " + m9430x.UseTxRfGainCorrection);
 m9430x.RfPathSettingTx = "2";
+Console.WriteLine("M9430x transmit path: " + m9430x.RfPathSettingTx);
 Console.WriteLine("M9430x Source_IQ_BOOST: " + string.Join(", ", m9430x.GetCalArray("Source_IQ_BOOST")));
 Console.WriteLine("M9430x lines sent:");
 m9430xIO.Sent.ForEach(line => Console.WriteLine("  " + line));
