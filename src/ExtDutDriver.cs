@@ -86,13 +86,13 @@ namespace Agilent.Etms.DutDrivers.MBO
         public virtual void WriteLatch(string latchName, double value)
         {
             if (latchName == "SRCC ARB_I_DATA")
-                WriteDevice("SERVice:CAL:SOURce:ARB:IDATa " + value);
+                WriteDevice("SERVice:CAL:SOURce:ARB:IDATa " + value.ToString(CultureInfo.InvariantCulture));
             else if (latchName == "SRCC ARB_Q_DATA")
-                WriteDevice("SERVice:CAL:SOURce:ARB:QDATa " + value);
+                WriteDevice("SERVice:CAL:SOURce:ARB:QDATa " + value.ToString(CultureInfo.InvariantCulture));
             else if (latchName == "SRCC OFFSET_DAC_I")
-                WriteDevice("SERVice:CAL:SOURce:IOFFset " + value);
+                WriteDevice("SERVice:CAL:SOURce:IOFFset " + value.ToString(CultureInfo.InvariantCulture));
             else if (latchName == "SRCC OFFSET_DAC_Q")
-                WriteDevice("SERVice:CAL:SOURce:QOFFset " + value);
+                WriteDevice("SERVice:CAL:SOURce:QOFFset " + value.ToString(CultureInfo.InvariantCulture));
             else if (latchName == "SRCC FELDSPAR_GAIN_RATIO")
             {
                 // The offsets are read before the imbalance write, so the firmware's own change to
@@ -101,7 +101,7 @@ namespace Agilent.Etms.DutDrivers.MBO
                 double qOffset = ReadLatch("SRCC OFFSET_DAC_Q");
 
                 // HANDLES ORIGINAL LATCH 
-                WriteDevice("SERVice:CAL:SOURce:IMBalance " + value);
+                WriteDevice("SERVice:CAL:SOURce:IMBalance " + value.ToString(CultureInfo.InvariantCulture));
 
                 // GROUPED INVARIENT LATCHES ASSOCIATED WITH ORIGINAL
                 WriteLatch("SRCC OFFSET_DAC_I", iOffset); // RESETTING - FIRMWARE CHANGED IOFFSET
@@ -109,21 +109,21 @@ namespace Agilent.Etms.DutDrivers.MBO
                 // OperationComplete before the final one below.
                 WriteLatch("SRCC OFFSET_DAC_Q", qOffset); // RESETTING - FIRMWARE CHANGED QOFFSET
 
-                mIQGainImbalance = Convert.ToString(value);
+                mIQGainImbalance = Convert.ToString(value, CultureInfo.InvariantCulture);
             }
             else if (latchName == "SRCC IQ_I_GAIN_DAC")
-                WriteDevice("SERVice:CAL:SOURce:DAC:IGAin " + value);
+                WriteDevice("SERVice:CAL:SOURce:DAC:IGAin " + value.ToString(CultureInfo.InvariantCulture));
             else if (latchName == "SRCC IQ_Q_GAIN_DAC")
-                WriteDevice("SERVice:CAL:SOURce:DAC:QGAin " + value);
+                WriteDevice("SERVice:CAL:SOURce:DAC:QGAin " + value.ToString(CultureInfo.InvariantCulture));
             else if (latchName == "SRCC VIRTUAL_GAIN")
             {
-                WriteDevice("SERVice:CAL:SOURce:VGAin " + value);
-                mIQVirtualGain = Convert.ToString(value);
+                WriteDevice("SERVice:CAL:SOURce:VGAin " + value.ToString(CultureInfo.InvariantCulture));
+                mIQVirtualGain = Convert.ToString(value, CultureInfo.InvariantCulture);
             }
             else if (latchName == "SRCC FELDSPAR_I_GAIN")
-                WriteDevice("SERVice:CAL:SOURce:FELDspar:IGAin " + value);
+                WriteDevice("SERVice:CAL:SOURce:FELDspar:IGAin " + value.ToString(CultureInfo.InvariantCulture));
             else if (latchName == "SRCC FELDSPAR_Q_GAIN")
-                WriteDevice("SERVice:CAL:SOURce:FELDspar:QGAin " + value);
+                WriteDevice("SERVice:CAL:SOURce:FELDspar:QGAin " + value.ToString(CultureInfo.InvariantCulture));
             else
             {
                 WriteDevice(String.Format("SERVice:CALibrate:SOURce:LATCh:WRITe:INTeger \"{0}\",{1}", latchName, (int)value));
@@ -166,8 +166,7 @@ namespace Agilent.Etms.DutDrivers.MBO
                 response = QueryDevice(commandString);
             }
 
-            // A query reply that is not numeric, or a cached gain whose text was formatted in a
-            // non-invariant culture, makes this conversion throw.
+            // A query reply that is not numeric makes this conversion throw.
             return Convert.ToDouble(response, CultureInfo.InvariantCulture);
         }
 
@@ -224,13 +223,12 @@ namespace Agilent.Etms.DutDrivers.MBO
             {
                 MiscUtils.sleep((int)delayMs);
             }
-            results = QueryDevice(String.Format("SERVice:CALibrate:SOURce:ABUS? \"{0}\",{1},{2},1", abusName, numSamples, period));
+            results = QueryDevice(String.Format(CultureInfo.InvariantCulture, "SERVice:CALibrate:SOURce:ABUS? \"{0}\",{1},{2},1", abusName, numSamples, period));
             mAbusNode = abusName;
             try
             {
-                // This parse uses the current culture, unlike the latch reads. If parsing fails,
-                // the -999 sentinel is returned.
-                rval = double.Parse(results);
+                // If parsing fails, the -999 sentinel is returned.
+                rval = double.Parse(results, CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -258,7 +256,7 @@ namespace Agilent.Etms.DutDrivers.MBO
             {
                 try
                 {
-                    WriteDevice(String.Format("SERVice:CALibrate:SOURce:CAL:WRITe \"{0}\",{1},{2}", calArrayName, index, value));
+                    WriteDevice(String.Format(CultureInfo.InvariantCulture, "SERVice:CALibrate:SOURce:CAL:WRITe \"{0}\",{1},{2}", calArrayName, index, value));
                 }
                 catch (Exception ex)
                 {
@@ -301,7 +299,7 @@ namespace Agilent.Etms.DutDrivers.MBO
         public virtual double ReadCal<T>(T calArrayName, int index)
         {
             string results = QueryDevice(String.Format("SERVice:CALibrate:SOURce:CAL? \"{0}\",{1}", calArrayName, index.ToString()));
-            double rval = double.Parse(results);
+            double rval = double.Parse(results, CultureInfo.InvariantCulture);
             return rval;
         }
 
@@ -338,8 +336,7 @@ namespace Agilent.Etms.DutDrivers.MBO
         {
             List<double> rval = new List<double>();
 
-            // Reading a row can take a long time, so the timeout is raised for this one query. If
-            // the query throws, the original timeout is not put back.
+            // Reading a row can take a long time, so the timeout is raised for this one query.
             int originalTimeout = TimeOut_ms;
             TimeOut_ms = 50000;
             int i = m_buffer.Count;
@@ -348,10 +345,15 @@ namespace Agilent.Etms.DutDrivers.MBO
                 m_buffer.Add(0);
             }
             
-            QueryDevice(String.Format("SERVice:CALibrate:SOURce:CAL:ROW? \"{0}\",{1},{2}",
-                calArrayName, start, length), ref m_buffer);
-            
-            TimeOut_ms = originalTimeout;
+            try
+            {
+                QueryDevice(String.Format("SERVice:CALibrate:SOURce:CAL:ROW? \"{0}\",{1},{2}",
+                    calArrayName, start, length), ref m_buffer);
+            }
+            finally
+            {
+                TimeOut_ms = originalTimeout;
+            }
             for (i = 0; i < length; i++)
             {
                 double value = m_buffer[i];
@@ -504,7 +506,7 @@ namespace Agilent.Etms.DutDrivers.MBO
                     double cast = (double)d;
                     // Each element is prefixed with a comma, so the row follows the start index
                     // directly in the command.
-                    calArray += "," + (cast * multiplier);
+                    calArray += "," + (cast * multiplier).ToString(CultureInfo.InvariantCulture);
                 }
  
               

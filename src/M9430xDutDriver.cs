@@ -139,7 +139,7 @@ namespace Agilent.Etms.DutDrivers.MBO
 
             // A non-numeric reply is logged, not thrown, and -999 is returned. Callers must treat
             // -999 as a failed read.
-            try { reading = double.Parse(abusVal); }
+            try { reading = double.Parse(abusVal, CultureInfo.InvariantCulture); }
             catch
             {
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.IVI, string.Format("Error: DUT returned {0} from Abus read.  The test was really hoping for a double!", abusVal));
@@ -189,9 +189,8 @@ namespace Agilent.Etms.DutDrivers.MBO
             {
                 double c = (double)d;
                 // Each value is appended with a leading comma, so an empty row still sends the
-                // command with just the array name and start index. Values use the current
-                // culture's decimal format.
-                calRow += "," + (c * calMultiplier);
+                // command with just the array name and start index.
+                calRow += "," + (c * calMultiplier).ToString(CultureInfo.InvariantCulture);
             }
 
             // The row write gets up to 10 attempts, 1 s apart. The tenth failure is rethrown to
@@ -253,10 +252,10 @@ namespace Agilent.Etms.DutDrivers.MBO
                 {
                     if (isCalArrayNumeric)
                     {
-                        WriteDevice(String.Format("SERV:CAL {0},{1},{2}", calArrayName, index, value));
+                        WriteDevice(String.Format(CultureInfo.InvariantCulture, "SERV:CAL {0},{1},{2}", calArrayName, index, value));
                     }
                     else
-                        WriteDevice(string.Format("SERV:CAL:SOURCE:CAL:WRITE \"{0}\",{1},{2}", calArrayName, index, value));
+                        WriteDevice(string.Format(CultureInfo.InvariantCulture, "SERV:CAL:SOURCE:CAL:WRITE \"{0}\",{1},{2}", calArrayName, index, value));
                     break;
                 }
                 catch (Exception ex)
@@ -350,7 +349,7 @@ namespace Agilent.Etms.DutDrivers.MBO
                 val = QueryDevice(string.Format("SERV:CAL:SOURCE:CAL? \"{0}\",{1}", calArrayName, index.ToString()));
             }
 
-            double calValue = double.Parse(val);
+            double calValue = double.Parse(val, CultureInfo.InvariantCulture);
             // This undoes the x1000 write scaling. An int ID is converted to its digits and is not
             // matched against the scaled names.
             if (mScaledArrays.Contains(Convert.ToString(calArrayName)))
@@ -366,8 +365,7 @@ namespace Agilent.Etms.DutDrivers.MBO
              List<double> readback = new List<double>();
             List<double> response = new List<double>();
             int OldTimeOut = TimeOut_ms;
-            // Row reads can be long, so the timeout is raised to 50 s. If the query throws, the
-            // old timeout is not restored.
+            // Row reads can be long, so the timeout is raised to 50 s.
             TimeOut_ms = 50000;
             // The response list is pre-sized to the requested length, so the index loop below
             // reads exactly that many values.
@@ -375,8 +373,14 @@ namespace Agilent.Etms.DutDrivers.MBO
             {
                 response.Add(0);
             }
-            QueryDevice(string.Format("SERVice:CALibrate:SOURce:CAL:ROW? \"{0}\",{1},{2}", calArrayName, start, length), ref response);
-            TimeOut_ms = OldTimeOut;
+            try
+            {
+                QueryDevice(string.Format("SERVice:CALibrate:SOURce:CAL:ROW? \"{0}\",{1},{2}", calArrayName, start, length), ref response);
+            }
+            finally
+            {
+                TimeOut_ms = OldTimeOut;
+            }
             for (int i = 0; i < length; i++)
             {
                 double temp = response[i];

@@ -28,6 +28,10 @@ public class ExtDutDriverTests : StandInTests
         Assert.Equal(2.5, driver.ReadLatch("SRCC ARB_I_DATA"));
         Assert.Equal(7, driver.ReadLatch("MY LATCH"));
         AssertSent("SERVice:CAL:SOURce:ARB:IDATa?", "SERVice:CALibrate:SOURce:LATCh? \"MY LATCH\"");
+
+        UnderDecimalComma(() => driver.WriteLatch("SRCC VIRTUAL_GAIN", 0.25));
+        Assert.Equal(0.25, driver.ReadLatch("SRCC VIRTUAL_GAIN"));
+        AssertSent("SERVice:CAL:SOURce:VGAin 0.25", "*OPC?");
     }
 
     [Fact]
@@ -74,6 +78,9 @@ public class ExtDutDriverTests : StandInTests
         Assert.Equal(1.25, driver.ReadAbus("N", 4, 0.5, 0));
         AssertSent("SERVice:CALibrate:SOURce:ABUS? \"N\",1,0,1", "SERVice:CALibrate:SOURce:ABUS? \"N\",4,0.5,1");
 
+        UnderDecimalComma(() => Assert.Equal(1.25, driver.ReadAbus("N", 4, 0.5, 0)));
+        AssertSent("SERVice:CALibrate:SOURce:ABUS? \"N\",4,0.5,1");
+
         io.Replies["SERVice:CALibrate:SOURce:ABUS? \"N\",4,0.5,1"] = "ERR";
         Assert.Equal(-999, driver.ReadAbus("N", 4, 0.5, 0));
         AssertSent("SERVice:CALibrate:SOURce:ABUS? \"N\",4,0.5,1");
@@ -88,6 +95,9 @@ public class ExtDutDriverTests : StandInTests
         Assert.Equal(1.5, driver.ReadCal("ARR", 2));
         AssertSent("SERVice:CALibrate:SOURce:CAL:WRITe \"ARR\",2,1.5", "SERVice:CALibrate:SOURce:CAL:WRITe \"ARR\",0,0.5",
             "SERVice:CALibrate:SOURce:CAL:WRITe \"ARR\",1,0.5", "SERVice:CALibrate:SOURce:CAL? \"ARR\",2");
+
+        UnderDecimalComma(() => { driver.WriteCal("ARR", 2, 1.5); Assert.Equal(1.5, driver.ReadCal("ARR", 2)); });
+        AssertSent("SERVice:CALibrate:SOURce:CAL:WRITe \"ARR\",2,1.5", "SERVice:CALibrate:SOURce:CAL? \"ARR\",2");
     }
 
     [Fact]
@@ -97,6 +107,9 @@ public class ExtDutDriverTests : StandInTests
         driver.WriteCalArray("ARR", new List<List<double>> { new List<double> { 1, 2 }, new List<double> { 3, 4 } });
         AssertSent("SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"SRC_ATTEN_FLATNESS\",0,500,-1250", "*OPC?",
             "SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"ARR\",0,1,2", "*OPC?", "SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"ARR\",2,3,4", "*OPC?");
+
+        UnderDecimalComma(() => driver.WriteCalArray("ARR", new List<double> { 1.5, 2 }));
+        AssertSent("SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"ARR\",0,1.5,2", "*OPC?");
     }
 
     [Fact]

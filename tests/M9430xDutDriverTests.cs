@@ -55,6 +55,9 @@ public class M9430xDutDriverTests : StandInTests
         Assert.Equal(2.5, driver.ReadAbus("N", 1, 0, 0));
         AssertSent("SERV:ABUS:FEED \"N\"", "serv:abus:read?");
 
+        UnderDecimalComma(() => Assert.Equal(2.5, driver.ReadAbus("N", 1, 0, 0)));
+        AssertSent("serv:abus:read?");
+
         io.Replies["serv:abus:read?"] = "";
         Assert.Equal(-999, driver.ReadAbus("N", 1, 0, 0));
         AssertSent("serv:abus:read?");
@@ -76,6 +79,9 @@ public class M9430xDutDriverTests : StandInTests
         Assert.Equal(1.235, driver.ReadCal("Source_IQ_BOOST", 0));
         AssertSent("SERV:CAL 5,1,2.5", "SERV:CAL:SOURCE:CAL:WRITE \"Source_IQ_BOOST\",0,1235", "SERV:CAL:SOURCE:CAL:WRITE \"Other\",0,1.5",
             "SERV:CAL? 5,1", "SERV:CAL:SOURCE:CAL? \"Source_IQ_BOOST\",0");
+
+        UnderDecimalComma(() => { driver.WriteCal(5, 1, 2.5); driver.WriteCal("Other", 0, 1.5); Assert.Equal(2.5, driver.ReadCal(5, 1)); });
+        AssertSent("SERV:CAL 5,1,2.5", "SERV:CAL:SOURCE:CAL:WRITE \"Other\",0,1.5", "SERV:CAL? 5,1");
     }
 
     [Fact]
@@ -99,6 +105,9 @@ public class M9430xDutDriverTests : StandInTests
         AssertSent("SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"ARR\",0,1,2", "*OPC?", "SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"ARR\",2,3,4", "*OPC?",
             "SERV:CAL 7,0,1.5", "SERV:CAL 7,1,2", "SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"ARR\",0,0.5", "*OPC?",
             "SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"ARR\",0,3", "*OPC?", "SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"ARR\",1,3", "*OPC?");
+
+        UnderDecimalComma(() => driver.InitAndWriteCalArray("ARR", new List<double> { 9, 9 }, 0.5));
+        AssertSent("SERVice:CALibrate:SOURce:CAL:WRITe:ROW \"ARR\",0,0.5,0.5", "*OPC?");
     }
 
     [Fact]

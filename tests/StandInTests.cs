@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using Agilent.Etms.Drivers.Standalone;
 using Xunit;
 
@@ -10,5 +12,17 @@ public abstract class StandInTests
     {
         Assert.Equal(lines, io.Sent);
         io.Sent.Clear();
+    }
+
+    /// <summary>Runs the action under a culture that writes 1.5 as "1,5" and reads "1.5" as 15.</summary>
+    protected static void UnderDecimalComma(Action action)
+    {
+        CultureInfo before = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        CultureInfo.CurrentCulture = comma;
+        try { action(); }
+        finally { CultureInfo.CurrentCulture = before; }
     }
 }
