@@ -299,18 +299,13 @@ namespace Agilent.Etms.DutDrivers.MBO
         public virtual double ReadCal<T>(T calArrayName, int index)
         {
             string results = QueryDevice(String.Format("SERVice:CALibrate:SOURce:CAL? \"{0}\",{1}", calArrayName, index.ToString()));
-            double rval = double.Parse(results, CultureInfo.InvariantCulture);
-            return rval;
+            return double.Parse(results, CultureInfo.InvariantCulture);
         }
 
         public virtual List<double> GetCalArray(string calArrayName)
         {
-            List<double> rval = new List<double>();
-
             // GET CAL ROWS FOR EFFICIENCY
-            rval = GetCalRow(calArrayName, 0, this.GetCalArraySize<String>(calArrayName) );
-
-            return rval;
+            return GetCalRow(calArrayName, 0, this.GetCalArraySize<String>(calArrayName) );
         }
 
         public virtual List<List<double>> GetTwoDimCalArray(string calArrayName)
@@ -324,9 +319,7 @@ namespace Agilent.Etms.DutDrivers.MBO
             // GET CAL ROWS FOR EFFICIENCY
             for (int i = 0; i < pow_len; i++)
             {
-                List<double> powerRow = new List<double>();
-                powerRow = this.GetCalRow(calArrayName, i * freq_len, freq_len);
-                wifiData.Add(powerRow);
+                wifiData.Add(this.GetCalRow(calArrayName, i * freq_len, freq_len));
             }            
 
             return wifiData;
@@ -385,9 +378,7 @@ namespace Agilent.Etms.DutDrivers.MBO
             string commandString = string.Format("SERVice:CALibrate:SOURce:CAL:ARRay:SIZE? \"{0}\"", calArrayName);
             string results = QueryDevice(commandString);
 
-            int rval = int.Parse(results);
-
-            return rval;
+            return int.Parse(results);
         }
 
         public virtual void StoreCalToEeprom()
@@ -398,7 +389,7 @@ namespace Agilent.Etms.DutDrivers.MBO
         public virtual void StoreCal<T>(T calArrayName)
         {
             if (Convert.ToString(calArrayName) == "ALL")
-                WriteDevice(string.Format("SERVice:CALibrate:STORe -1"));
+                WriteDevice("SERVice:CALibrate:STORe -1");
             else
                 WriteDevice(string.Format("SERV:CAL:STOR {0}", calArrayName));
         }
@@ -440,11 +431,9 @@ namespace Agilent.Etms.DutDrivers.MBO
 
         public virtual string ReadCardHeader(int bus, int slot, int sub)
         {
-            string commandString;
-            commandString = "SERV:CARD? " + bus.ToString() + "," + slot.ToString() + "," + sub.ToString();
+            string commandString = "SERV:CARD? " + bus.ToString() + "," + slot.ToString() + "," + sub.ToString();
 
-            string cardHeader = QueryDevice(commandString);
-            return cardHeader;
+            return QueryDevice(commandString);
         }
 
         public virtual void WriteCardHeader(int bus, int slot, int sub, string header)
@@ -503,10 +492,9 @@ namespace Agilent.Etms.DutDrivers.MBO
                 string calArray = "";
                 foreach ( double d in calArrayRow)
                 {
-                    double cast = (double)d;
                     // Each element is prefixed with a comma, so the row follows the start index
                     // directly in the command.
-                    calArray += "," + (cast * multiplier).ToString(CultureInfo.InvariantCulture);
+                    calArray += "," + (d * multiplier).ToString(CultureInfo.InvariantCulture);
                 }
  
               

@@ -70,7 +70,7 @@ namespace Agilent.Etms.DutDrivers.MBO
         {
             WriteDevice(string.Format("serv:prod:latch:select \"{0}\"", latchName));
             WriteDevice("SERV:PROD:LATC:LOCK 0");
-            WriteDevice(string.Format("SERV:PROD:LATC:VAL {0}", Convert.ToUInt64(value)));
+            WriteDevice(string.Format("SERV:PROD:LATC:VAL {0}", value));
             WriteDevice("SERV:PROD:LATC:LOCK 1");
             OperationComplete();
         }
@@ -106,9 +106,8 @@ namespace Agilent.Etms.DutDrivers.MBO
 
         public double ReadLatch(string latchName)
         {
-            string val = "";
             string query = string.Format("SERVice:CALibrate:SOURce:LATCh? \"{0}\"", latchName);
-            val = QueryDevice(query);
+            string val = QueryDevice(query);
             return Convert.ToDouble(val, CultureInfo.InvariantCulture);
         }
 
@@ -187,10 +186,9 @@ namespace Agilent.Etms.DutDrivers.MBO
 
             foreach (double d in calArrayRow)
             {
-                double c = (double)d;
                 // Each value is appended with a leading comma, so an empty row still sends the
                 // command with just the array name and start index.
-                calRow += "," + (c * calMultiplier).ToString(CultureInfo.InvariantCulture);
+                calRow += "," + (d * calMultiplier).ToString(CultureInfo.InvariantCulture);
             }
 
             // The row write gets up to 10 attempts, 1 s apart. The tenth failure is rethrown to
@@ -408,11 +406,7 @@ namespace Agilent.Etms.DutDrivers.MBO
         /// </summary>
         public List<double> GetCalArray(string calArrayName)
         {
-            List<double> calArrayValues = new List<double>();
-
-            calArrayValues = GetCalRow(calArrayName, 0, GetCalArraySize(calArrayName));
-
-            return calArrayValues;
+            return GetCalRow(calArrayName, 0, GetCalArraySize(calArrayName));
         }
 
         public List<List<double>> GetTwoDimCalArray(string calArrayName)
@@ -426,9 +420,7 @@ namespace Agilent.Etms.DutDrivers.MBO
            int cols = GetCalArraySize(calArrayName) / rowSize;
             for (int i = 0; i < cols; i++)
             {
-                List<double> arr = new List<double>();
-                arr = GetCalRow(calArrayName,i * rowSize, rowSize);
-                calArrayValues.Add(arr);
+                calArrayValues.Add(GetCalRow(calArrayName,i * rowSize, rowSize));
                
             }
             return calArrayValues;
@@ -452,8 +444,7 @@ namespace Agilent.Etms.DutDrivers.MBO
             else
                 query = String.Format("SERVice:CALibrate:SOURce:CAL:ARRay:SIZE? \"{0}\"", calArrayName);
             string val = QueryDevice(query);
-            int calArraySize = Int32.Parse(val);
-            return calArraySize;
+            return Int32.Parse(val);
         }
 
         /// <summary>This method explicitly stores several transmitter calibration arrays.</summary>
@@ -944,7 +935,7 @@ namespace Agilent.Etms.DutDrivers.MBO
                 case M9430xAttenuator.M9430xATTEN10:
                 case M9430xAttenuator.M9430xATTEN7:
                 case M9430xAttenuator.M9430xATTEN11:
-                    atten = (double)attenLatchVal * 0.5;
+                    atten = attenLatchVal * 0.5;
                     break;
                 case M9430xAttenuator.M9430xATTEN13:
                 case M9430xAttenuator.M9430xATTEN16:
