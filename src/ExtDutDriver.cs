@@ -181,8 +181,8 @@ namespace Agilent.Etms.DutDrivers.MBO
             string valueAsHex = value.ToString("X");
 
             // The value is zero-padded to 16 hex digits, so 255 is sent as #H00000000000000FF.
-            string valueAsHex_Hex = "#H" + valueAsHex.PadLeft(16, '0');
-            string stringToWrite = "SERV:LATCH:VAL " + valueAsHex_Hex;
+            string hexLiteral = "#H" + valueAsHex.PadLeft(16, '0');
+            string stringToWrite = "SERV:LATCH:VAL " + hexLiteral;
 
             WriteDevice(stringToWrite);
         }
@@ -310,7 +310,7 @@ namespace Agilent.Etms.DutDrivers.MBO
 
         public virtual List<List<double>> GetTwoDimCalArray(string calArrayName)
         {
-            List<List<double>> wifiData = new List<List<double>>();
+            List<List<double>> calArrayValues = new List<List<double>>();
             // The 2-D table is stored as a flat array of freq_len columns per power row. For
             // example, 120 elements with 20 frequencies gives 6 rows.
             int freq_len = GetCalArraySize<String>("SRC_FREQUENCY_INDEX");
@@ -319,10 +319,10 @@ namespace Agilent.Etms.DutDrivers.MBO
             // GET CAL ROWS FOR EFFICIENCY
             for (int i = 0; i < pow_len; i++)
             {
-                wifiData.Add(this.GetCalRow(calArrayName, i * freq_len, freq_len));
+                calArrayValues.Add(this.GetCalRow(calArrayName, i * freq_len, freq_len));
             }            
 
-            return wifiData;
+            return calArrayValues;
         }
 
         public virtual List<double> GetCalRow(string calArrayName, int start, int length)
@@ -554,13 +554,13 @@ namespace Agilent.Etms.DutDrivers.MBO
                     sourceindex = i;
                 }
             }
-            string carrier_temp = ReadCardHeader(0, sourceCarrierIndex, 0);
-            string slug_temp = ReadCardHeader(0, sourceCarrierIndex, sourceindex);
+            string carrierHeader = ReadCardHeader(0, sourceCarrierIndex, 0);
+            string slugHeader = ReadCardHeader(0, sourceCarrierIndex, sourceindex);
             // The serial number is the fourth comma-separated field of the header. A header with
             // fewer fields throws IndexOutOfRangeException.
-            mSourceSerialNum = slug_temp.Split(',')[3];
-            mCarrierSerialNum = carrier_temp.Split(',')[3];
-            card = slug_temp + "\n" + carrier_temp;
+            mSourceSerialNum = slugHeader.Split(',')[3];
+            mCarrierSerialNum = carrierHeader.Split(',')[3];
+            card = slugHeader + "\n" + carrierHeader;
             return card;
         }
 

@@ -417,8 +417,8 @@ namespace Agilent.Etms.DutDrivers.MBO
            // rows. For example, size 300 gives 100-value rows, so an array of size 800 is read
            // back as 8 rows. Any remainder of the division is dropped.
            int rowSize = GetCalArraySize("Source_SRC_FREQUENCY_INDEX") / 3;
-           int cols = GetCalArraySize(calArrayName) / rowSize;
-            for (int i = 0; i < cols; i++)
+           int rows = GetCalArraySize(calArrayName) / rowSize;
+            for (int i = 0; i < rows; i++)
             {
                 calArrayValues.Add(GetCalRow(calArrayName,i * rowSize, rowSize));
                
@@ -953,9 +953,9 @@ namespace Agilent.Etms.DutDrivers.MBO
                 case M9430xAttenuator.M9430xATTEN6:
                     // ATTEN6 packs a 30 dB step count in the upper bits and a 2 dB step count in
                     // the low nibble. For example, 0x13 gives 30 + 6 = 36 dB.
-                    int latchVal1 = (attenLatchVal >>4) * 30;
-                    int latchVal2 = (attenLatchVal & 0xF) * 2;
-                    atten = latchVal1 + latchVal2;
+                    int coarse_dB = (attenLatchVal >>4) * 30;
+                    int fine_dB = (attenLatchVal & 0xF) * 2;
+                    atten = coarse_dB + fine_dB;
                     break;
                 default:
                     break;
